@@ -124,6 +124,7 @@ namespace PortableDevices
      // A value that is not a number yields 0, which prints only copied files.
      int.TryParse(Item.Substring(12), out reslevelMAX);
      if (reslevelMAX < 0) reslevelMAX = -1;      
+     TheParams.RemoveAt(i);
     }
     if (string.Compare(Item, "Excl", true) == 0)
     {
@@ -155,7 +156,7 @@ namespace PortableDevices
     if (sDevName.Length != 3 || sDevName.Substring(1, 2) != ":\\") // if friendlyname not a drive letter
     {
      if(sDevName == "" || 0 <= CheckNameDupes.IndexOf(sDevName))
-     { AddDevNameSerial = true; break; }
+     { AddDevNameSerial = true; CheckNameDupes.Add(sDevName); break; }
      else
       CheckNameDupes.Add(sDevName);
     }  
@@ -167,9 +168,10 @@ namespace PortableDevices
     // Counters restart per device, so each summary covers one device.
     GlobalStat = new int[9];
     device.Connect();
-    string sDevName = device.FriendlyName(AddDevNameSerial);
+    string sDevName = device.FriendlyName(false);
     if (sDevName.Length != 3 || sDevName.Substring(1, 2) != ":\\") // if friendlyname not a drive letter
     {
+     sDevName = device.FriendlyName(AddDevNameSerial);
      Console_WriteLine(sDevName);
      device.GetContents(device, sDevName, DisplayFolderItemCallBack,ExclMask);
      if (0 < GlobalStat[1 + (int)EnumStatus.EXCEPTIONMISS]) Console_WriteLine(string.Format("{0} Exceptions", GlobalStat[1 + (int)EnumStatus.EXCEPTIONMISS]));
