@@ -160,11 +160,13 @@ namespace PortableDevices
         }
 
         /// <summary>
-        /// Masks are compiled into the static list read by EnumerateContents. The root folder is
+        /// Masks are compiled into the static list read by EnumerateContents, in place of those of
+        /// an earlier call. The root folder is
         /// the "DEVICE" object; its name becomes the first segment of every parentPath.
         /// </summary>
         public PortableDeviceFolder GetContents(PortableDevice device, string devName, ItemCallBack itemCallBack, List<string> ExclMask)
         {
+            ExclRegEx.Clear();
             foreach (string sMask in ExclMask)
                 ExclRegEx.Add(FileMaskToRegex(sMask));
 
@@ -366,7 +368,8 @@ namespace PortableDevices
             System.IO.FileStream targetStream;
 
             // A plain copy truncates via Create. Compare mode opens the existing file read/write
-            // so it can be overwritten in place from the first differing chunk.
+            // so it can be overwritten in place from the first differing chunk, and cut where the
+            // device's data ends when it is longer.
             if (!needToCopyFile)
                 targetStream = new System.IO.FileStream(saveToFilename, System.IO.FileMode.Create, System.IO.FileAccess.Write);
             else
@@ -380,31 +383,38 @@ namespace PortableDevices
             int[] n = new int[1] { 0 };
             byte[] bbuffer = new byte[optimal_transfer_size];
             byte[] bn = new byte[bbuffer.Length];
-            do
+            try
             {
-                sourceStream.Read(bbuffer, bbuffer.Length, pcbWritten);
-                Marshal.Copy(pcbWritten, buffer, 0, 1);
-
-                // do compare stuff 
-                if (needToCopyFile)
+                do
                 {
-                    n[0] = targetStream.Read(bn, 0, bn.Length);
-                    needToCopyFile = n[0] == buffer[0] && bbuffer.SequenceEqual(bn);
-                    // On the first mismatch the target is rewound to the chunk start, and this and
-                    // all later chunks are written instead of compared.
-                    if (!needToCopyFile) targetStream.Position -= n[0];
-                }
-                if (!needToCopyFile && 0 < buffer[0]) targetStream.Write(bbuffer, 0, buffer[0]);
-            } while (buffer[0] > 0);
-            targetStream.Close();
+                    sourceStream.Read(bbuffer, bbuffer.Length, pcbWritten);
+                    Marshal.Copy(pcbWritten, buffer, 0, 1);
 
-            Marshal.FreeHGlobal(pcbWritten); // some space recovered
-            Marshal.ReleaseComObject(sourceStream);
-            Marshal.ReleaseComObject(wpdStream);
-            sourceStream = null; wpdStream = null;
+                    // do compare stuff 
+                    if (needToCopyFile)
+                    {
+                        n[0] = targetStream.Read(bn, 0, bn.Length);
+                        needToCopyFile = n[0] == buffer[0] && bbuffer.SequenceEqual(bn);
+                        // On the first mismatch the target is rewound to the chunk start, and this and
+                        // all later chunks are written instead of compared.
+                        if (!needToCopyFile) targetStream.Position -= n[0];
+                    }
+                    if (!needToCopyFile && 0 < buffer[0]) targetStream.Write(bbuffer, 0, buffer[0]);
+                } while (buffer[0] > 0);
+                if (targetStream.Position < targetStream.Length) targetStream.SetLength(targetStream.Position);
+            }
+            finally
+            {
+                targetStream.Close();
+
+                Marshal.FreeHGlobal(pcbWritten); // some space recovered
+                Marshal.ReleaseComObject(sourceStream);
+                Marshal.ReleaseComObject(wpdStream);
+                sourceStream = null; wpdStream = null;
+            }
             System.IO.FileInfo NFI = new System.IO.FileInfo(saveToFilename);
 
-            // Taken before line 353 overwrites the creation time, so it compares the device date
+            // Taken before the next line overwrites the creation time, so it compares the device date
             // with the local file's previous creation time.
             bool CheckingDateCreated = file.dateUTC < NFI.CreationTimeUtc;
             NFI.CreationTimeUtc = file.dateUTC;
@@ -497,9 +507,10 @@ namespace PortableDevices
             values.GetValue(ref property, out objDate);
             if (Marshal.SizeOf(objDate) == 16 && objDate.vt == (ushort)VarEnum.VT_DATE)
             {
-                // OLE Automation date: days since 1899-12-30, e.g. noon on 1899-12-31 is 1.5. It
-                // is written straight into the PROPVARIANT's 8-byte value field.
-                double fatdate = (dateWriteUTC - new System.DateTime(1899, 12, 30, 0, 0, 0)).TotalDays;
+                // OLE Automation date in local time, as the device's dates are read: days since
+                // 1899-12-30, e.g. noon on 1899-12-31 is 1.5. It is written straight into the
+                // PROPVARIANT's 8-byte value field.
+                double fatdate = (dateWriteUTC.ToLocalTime() - new System.DateTime(1899, 12, 30, 0, 0, 0)).TotalDays;
                 *((double*)&(objDate.__MIDL____MIDL_itf_PortableDeviceApi_0001_00000001)) = fatdate;
             }
             else return false; // this value may be obfuscated by the rouge storage

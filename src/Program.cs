@@ -136,8 +136,8 @@ namespace PortableDevices
    if (1 < TheParams.Count) Help();
    if (1 == TheParams.Count) BaseDir = TheParams[0];
    // Ensures exactly one trailing backslash: "D:\Backup" and "D:\Backup\" both become
-   // "D:\Backup\".
-   BaseDir = (BaseDir + "\\").Replace("\\\\", "\\");
+   // "D:\Backup\". The leading "\\" of a network path such as "\\server\share" stays.
+   BaseDir = (BaseDir.StartsWith("\\\\") ? "\\" : "") + (BaseDir + "\\").Replace("\\\\", "\\");
 
    // New transfer code using MTP
    PortableDeviceCollection devices;

@@ -42,7 +42,8 @@ namespace PortableDeviceTypesLib
 {
     /// <summary>
     /// Values by key. A date (VT_DATE) is held as a UTC DateTime: as text it reads
-    /// "yyyy/MM/dd:HH:mm:ss.fff" in local time, as a PROPVARIANT it is the OLE Automation date.
+    /// "yyyy/MM/dd:HH:mm:ss.fff" in local time, as a PROPVARIANT it is the OLE Automation date of
+    /// the same local time.
     /// </summary>
     public class PortableDeviceValuesClass : IPortableDeviceValues
     {
@@ -86,14 +87,14 @@ namespace PortableDeviceTypesLib
         {
             object value = Get(key);
             pValue = value is DateTime
-                ? new tag_inner_PROPVARIANT { vt = (ushort)VarEnum.VT_DATE, __MIDL____MIDL_itf_PortableDeviceApi_0001_00000001 = BitConverter.DoubleToInt64Bits(((DateTime)value).ToOADate()) }
+                ? new tag_inner_PROPVARIANT { vt = (ushort)VarEnum.VT_DATE, __MIDL____MIDL_itf_PortableDeviceApi_0001_00000001 = BitConverter.DoubleToInt64Bits(((DateTime)value).ToLocalTime().ToOADate()) }
                 : (tag_inner_PROPVARIANT)value;
         }
 
         public void SetValue(ref _tagpropertykey key, ref tag_inner_PROPVARIANT pValue)
         {
             if (pValue.vt == (ushort)VarEnum.VT_DATE)
-                Values[key] = DateTime.SpecifyKind(DateTime.FromOADate(BitConverter.Int64BitsToDouble(pValue.__MIDL____MIDL_itf_PortableDeviceApi_0001_00000001)), DateTimeKind.Utc);
+                Values[key] = DateTime.SpecifyKind(DateTime.FromOADate(BitConverter.Int64BitsToDouble(pValue.__MIDL____MIDL_itf_PortableDeviceApi_0001_00000001)), DateTimeKind.Local).ToUniversalTime();
             else
                 Values[key] = pValue;
         }

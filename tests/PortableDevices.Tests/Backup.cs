@@ -8,7 +8,8 @@ namespace PortableDevices.Tests
 {
     /// <summary>
     /// Device folders for the WPD stand-in, a destination folder, and runs of PortableDevices.exe
-    /// under mono as its users start it, each run in a working folder of its own.
+    /// under mono as its users start it, each run in a working folder of its own and in a time zone
+    /// other than UTC (UTC+5:30), so that local and UTC dates differ.
     /// </summary>
     public sealed class Backup : IDisposable
     {
@@ -71,6 +72,7 @@ namespace PortableDevices.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["WPD_DEVICES"] = Devices;
+            start.EnvironmentVariables["TZ"] = "Asia/Kolkata";
             using (Process process = Process.Start(start))
             {
                 if (input != null) process.StandardInput.Write(input);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -42,8 +43,10 @@ namespace PortableDevices.Tests
         {
             Backup.PutFile(_phone, "S/same.txt", "same", Date);
             string changed = Backup.PutFile(_phone, "S/changed.txt", "old", Date);
+            Backup.PutFile(_phone, "S/shrunk.txt", "longer content", Date);
             _backup.Run(_backup.Dest);
             Backup.PutFile(_phone, "S/changed.txt", "new!", Date.AddHours(1));
+            Backup.PutFile(_phone, "S/shrunk.txt", "short", Date);
 
             var run = _backup.Run(_backup.Dest, "ResLevelMax=6");
 
@@ -52,6 +55,7 @@ namespace PortableDevices.Tests
             Assert.Contains(@"(Copied) Phone\S\changed.txt", run.Lines);
             Assert.Equal("new!", File.ReadAllText(_backup.Out("Phone/S/changed.txt")));
             Assert.Equal(Date.AddHours(1), File.GetLastWriteTimeUtc(_backup.Out("Phone/S/changed.txt")));
+            Assert.Equal("short", File.ReadAllText(_backup.Out("Phone/S/shrunk.txt")));
         }
 
         [Fact]
@@ -91,6 +95,13 @@ namespace PortableDevices.Tests
             Assert.False(File.Exists(_backup.Out("Phone/S/scratch.tmp")));
             Assert.Equal("kept", File.ReadAllText(_backup.Out("Phone/S/mycache")));
             Assert.Equal(new[] { "Phone", @"(Copied) Phone\S\mycache", "1 Copied", "1 Folders examined" }, run.Lines);
+
+            var device = new PortableDevice(_phone);
+            var names = new List<string>();
+            device.Connect();
+            device.GetContents(device, "Phone", null, new List<string> { "*.tmp" });
+            device.GetContents(device, "Phone", (d, parent, item, path) => names.Add(item.Name), new List<string>());
+            Assert.Contains("scratch.tmp", names);
         }
 
         [Fact]
@@ -164,13 +175,13 @@ namespace PortableDevices.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(image));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IMG_0001.tif"), image);
             File.SetLastWriteTimeUtc(image, Date);
-            var captured = new DateTime(2019, 6, 15, 10, 30, 0, DateTimeKind.Local);
+            var captured = new DateTime(2019, 6, 15, 5, 0, 0, DateTimeKind.Utc); // 10:30 at UTC+5:30
 
             _backup.Run(_backup.Dest);
             var second = _backup.Run(_backup.Dest);
 
-            Assert.Equal(captured, File.GetLastWriteTime(_backup.Out("Phone/S/IMG_0001.tif")));
-            Assert.Equal(captured, File.GetLastWriteTime(image));
+            Assert.Equal(captured, File.GetLastWriteTimeUtc(_backup.Out("Phone/S/IMG_0001.tif")));
+            Assert.Equal(captured, File.GetLastWriteTimeUtc(image));
             Assert.Contains("1 Skipped, existing with same size and stamp", second.Lines);
         }
     }
