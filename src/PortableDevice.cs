@@ -256,11 +256,11 @@ namespace PortableDevices
             property.pid = 12;  // WPD_OBJECT_ORIGINAL_FILE_NAME
             try // not every device supports this property
             {
-                string shortrName;
-                values.GetStringValue(ref property, out shortrName);
+                string originalFileName;
+                values.GetStringValue(ref property, out originalFileName);
                 // The original file name is preferred when present, since it is the name the file
                 // is saved under locally.
-                if (name != shortrName && shortrName != "") name = shortrName;
+                if (name != originalFileName && originalFileName != "") name = originalFileName;
 
             }
             catch
@@ -376,10 +376,10 @@ namespace PortableDevices
                 targetStream = new System.IO.FileStream(saveToFilename, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
 
             // set the defaults
-            IntPtr pcbWritten = Marshal.AllocHGlobal(4);
-            // pcbWritten receives the byte count from the COM Read and is copied into buffer[0]. A
+            IntPtr pcbRead = Marshal.AllocHGlobal(4);
+            // pcbRead receives the byte count from the COM Read and is copied into bytesRead[0]. A
             // count of 0 ends the loop.
-            int[] buffer = new int[1] { 0 };
+            int[] bytesRead = new int[1] { 0 };
             int[] n = new int[1] { 0 };
             byte[] bbuffer = new byte[optimal_transfer_size];
             byte[] bn = new byte[bbuffer.Length];
@@ -387,27 +387,27 @@ namespace PortableDevices
             {
                 do
                 {
-                    sourceStream.Read(bbuffer, bbuffer.Length, pcbWritten);
-                    Marshal.Copy(pcbWritten, buffer, 0, 1);
+                    sourceStream.Read(bbuffer, bbuffer.Length, pcbRead);
+                    Marshal.Copy(pcbRead, bytesRead, 0, 1);
 
                     // do compare stuff 
                     if (needToCopyFile)
                     {
                         n[0] = targetStream.Read(bn, 0, bn.Length);
-                        needToCopyFile = n[0] == buffer[0] && bbuffer.SequenceEqual(bn);
+                        needToCopyFile = n[0] == bytesRead[0] && bbuffer.SequenceEqual(bn);
                         // On the first mismatch the target is rewound to the chunk start, and this and
                         // all later chunks are written instead of compared.
                         if (!needToCopyFile) targetStream.Position -= n[0];
                     }
-                    if (!needToCopyFile && 0 < buffer[0]) targetStream.Write(bbuffer, 0, buffer[0]);
-                } while (buffer[0] > 0);
+                    if (!needToCopyFile && 0 < bytesRead[0]) targetStream.Write(bbuffer, 0, bytesRead[0]);
+                } while (bytesRead[0] > 0);
                 if (targetStream.Position < targetStream.Length) targetStream.SetLength(targetStream.Position);
             }
             finally
             {
                 targetStream.Close();
 
-                Marshal.FreeHGlobal(pcbWritten); // some space recovered
+                Marshal.FreeHGlobal(pcbRead); // some space recovered
                 Marshal.ReleaseComObject(sourceStream);
                 Marshal.ReleaseComObject(wpdStream);
                 sourceStream = null; wpdStream = null;
@@ -510,8 +510,8 @@ namespace PortableDevices
                 // OLE Automation date in local time, as the device's dates are read: days since
                 // 1899-12-30, e.g. noon on 1899-12-31 is 1.5. It is written straight into the
                 // PROPVARIANT's 8-byte value field.
-                double fatdate = (dateWriteUTC.ToLocalTime() - new System.DateTime(1899, 12, 30, 0, 0, 0)).TotalDays;
-                *((double*)&(objDate.__MIDL____MIDL_itf_PortableDeviceApi_0001_00000001)) = fatdate;
+                double oleDate = (dateWriteUTC.ToLocalTime() - new System.DateTime(1899, 12, 30, 0, 0, 0)).TotalDays;
+                *((double*)&(objDate.__MIDL____MIDL_itf_PortableDeviceApi_0001_00000001)) = oleDate;
             }
             else return false; // this value may be obfuscated by the rouge storage
 
