@@ -205,11 +205,11 @@ namespace PortableDevices
                     // in \ matches folders only and a mask without one matches files.
                     if (obj is PortableDeviceFolder)
                     {
-                        sObjName = ((PortableDeviceFolder)obj).Name + '\\';
+                        sObjName = obj.Name + '\\';
                     }
                     else if (obj is PortableDeviceFile)
                     {
-                        sObjName = ((PortableDeviceFile)obj).Name;
+                        sObjName = obj.Name;
                     }
                     bool Skip = sObjName == null;
                     foreach (System.Text.RegularExpressions.Regex RegEx in ExclRegEx)
@@ -220,11 +220,10 @@ namespace PortableDevices
                     if (!Skip)
                     {
                         // The callback is optional; with null the tree is only walked.
-                        if (itemCallBack == null) { }
-                        else
+                        if (itemCallBack != null)
                             itemCallBack(device, parent, obj, parentPath);
                         if (obj is PortableDeviceFolder)
-                            EnumerateContents(device, ref content, (PortableDeviceFolder)obj, parentPath + '\\' + ((PortableDeviceFolder)obj).Name, itemCallBack);
+                            EnumerateContents(device, ref content, (PortableDeviceFolder)obj, parentPath + '\\' + obj.Name, itemCallBack);
                     }
                 }
             }
@@ -352,14 +351,7 @@ namespace PortableDevices
             property.fmtid = WPD_RESOURCE_;
             property.pid = 0;
             IStream wpdStream;
-            try
-            {
-                resources.GetStream(file.Id, ref property, 0, ref optimal_transfer_size, out wpdStream);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            resources.GetStream(file.Id, ref property, 0, ref optimal_transfer_size, out wpdStream);
             // Example: the device proposes 512 for a 10000-byte file, so 4096 is used. For a file
             // smaller than 4096 the device value is kept.
             if (optimal_transfer_size < 4096 && optimal_transfer_size <= file.fileSize) optimal_transfer_size = 4096;
@@ -380,7 +372,7 @@ namespace PortableDevices
             // pcbRead receives the byte count from the COM Read and is copied into bytesRead[0]. A
             // count of 0 ends the loop.
             int[] bytesRead = new int[1] { 0 };
-            int[] n = new int[1] { 0 };
+            int n = 0;
             byte[] bbuffer = new byte[optimal_transfer_size];
             byte[] bn = new byte[bbuffer.Length];
             try
@@ -393,11 +385,11 @@ namespace PortableDevices
                     // do compare stuff 
                     if (needToCopyFile)
                     {
-                        n[0] = targetStream.Read(bn, 0, bn.Length);
-                        needToCopyFile = n[0] == bytesRead[0] && bbuffer.SequenceEqual(bn);
+                        n = targetStream.Read(bn, 0, bn.Length);
+                        needToCopyFile = n == bytesRead[0] && bbuffer.SequenceEqual(bn);
                         // On the first mismatch the target is rewound to the chunk start, and this and
                         // all later chunks are written instead of compared.
-                        if (!needToCopyFile) targetStream.Position -= n[0];
+                        if (!needToCopyFile) targetStream.Position -= n;
                     }
                     if (!needToCopyFile && 0 < bytesRead[0]) targetStream.Write(bbuffer, 0, bytesRead[0]);
                 } while (bytesRead[0] > 0);
@@ -492,7 +484,6 @@ namespace PortableDevices
             properties.GetValues(objectId, keys, out values);
 
             _tagpropertykey property = new _tagpropertykey();
-            property = new _tagpropertykey();
             property.fmtid = WPD_OBJECT_;
             property.pid = 19;  // WPD_OBJECT_DATE_MODIFIED
             string sDate;
@@ -518,10 +509,9 @@ namespace PortableDevices
             property = new _tagpropertykey();
             property.fmtid = WPD_OBJECT_;
             property.pid = 19;  // WPD_OBJECT_DATE_MODIFIED
-            tag_inner_PROPVARIANT copy = objDate;
             // The changed value goes into the full set of the object's properties, which is sent
             // whole in the command below.
-            values.SetValue(ref property, ref copy);
+            values.SetValue(ref property, ref objDate);
 
             // send it back
             IPortableDeviceValues c = (IPortableDeviceValues)new PortableDeviceTypesLib.PortableDeviceValuesClass();
